@@ -18,7 +18,7 @@ namespace PluralRichPresence
 
         /// <summary>
         /// The constructor blocks until setup has loaded the system id and members, so Members is
-        /// filled before any lookup.
+        /// filled before any lookup; an error from setup, such as a rejected token, is thrown here.
         /// </summary>
         public System(string simplyPluralToken)
         {
@@ -26,7 +26,7 @@ namespace PluralRichPresence
             rest = new Rest(token);
             sock = new Socket(token);
 
-            setup();
+            setup().GetAwaiter().GetResult();
 
             waitHandle.WaitOne();
         }

@@ -78,7 +78,7 @@ namespace PluralRichPresence.Discord
         /// </summary>
         public ulong? TimeStamp;
 
-        public SystemMember(string name, string pronouns, string? profilePhotoUrl, ulong? timeStamp)
+        public SystemMember(string name, string pronouns, string? profilePhotoUrl = null, ulong? timeStamp = null)
         {
             Name = name;
             Pronouns = pronouns;

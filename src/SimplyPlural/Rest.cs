@@ -3,10 +3,9 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
 using PluralRichPresence.Api;
-using PluralRichPresence.Plural;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static PluralRichPresence.Logging.Logger;
+using static PluralRichPresence.Logger;
 using System.Drawing.Imaging;
 
 namespace PluralRichPresence.SimplyPlural;
@@ -57,8 +56,8 @@ public class Rest : ApiType {
         imageContent.Headers.ContentType = MediaTypeHeaderValue.Parse("image/png");
         content.Add(imageContent, "image", "image.png");
 
-        await client.PostAsync(url, content);
-        return "";
+        HttpResponseMessage response = await client.PostAsync(url, content);
+        return await response.Content.ReadAsStringAsync();
     }
 
     public async Task<string> GetSystemId(){
@@ -72,7 +71,7 @@ public class Rest : ApiType {
         List<Fronter> fronters = new List<Fronter>();
         // The response is a JSON array; entries whose exists flag is false are skipped.
         for(int i = 0; i < json.Count; i++){
-            if (json[i].exists) {
+            if ((bool)json[i].exists) {
                 var id = Convert.ToString(json[i].content.member);
                 // startTime is read as an unsigned integer.
                 var timestamp = (ulong)json[i].content.startTime;
@@ -88,7 +87,7 @@ public class Rest : ApiType {
 
         List<Member> members = new List<Member>();
         for (int i = 0; i < json.Count; i++) {
-            if (json[i].exists) {
+            if ((bool)json[i].exists) {
                 var id = Convert.ToString(json[i].id);
                 var uid = Convert.ToString(json[i].content.uid);
                 var name = Convert.ToString(json[i].content.name);

@@ -20,7 +20,7 @@ namespace PluralRichPresence.SimplyPlural{
         }
 
         private void doUpdate(dynamic jsonData){
-            switch(jsonData.target){
+            switch((string)jsonData.target){
                 case "frontHistory":
                     onFronterChanged(jsonData);
                     break;
@@ -75,7 +75,7 @@ namespace PluralRichPresence.SimplyPlural{
             try{
                 dynamic? jsonData = JsonConvert.DeserializeObject(text);
                 if(jsonData == null) return;
-                switch(jsonData.msg){
+                switch((string)jsonData.msg){
                     case "update":
                         doUpdate(jsonData);
                         break;
