@@ -140,8 +140,8 @@ namespace PluralRichPresence
 
         private static void onFronterChanged(object? sender, EventArgs e)
         {
-            // Not awaited, so exceptions from the update are not seen here.
-            UpdateFronterStatus();
+            // Not awaited, so an error from the update is reported when the task fails.
+            UpdateFronterStatus().ContinueWith(task => Logger.Error(task.Exception!.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
         }
     }
 }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.RegularExpressions;
+using PluralRichPresence.Api;
 
 namespace BackEnd.Tests;
 
@@ -68,6 +69,20 @@ public class RunTests : IDisposable
         using var program = startProgram("");
 
         program.WaitFor(program.Err, "Simply Plural API key is invalid!");
+    }
+
+    [Fact]
+    public async Task ASocketDroppedByTheServerIsStillDisposed()
+    {
+        var socket = new AWebSocket(api.Replace("http:", "ws:") + "/v1/socket");
+        var dropped = new ManualResetEventSlim();
+        socket.Disconnected += (sender, e) => dropped.Set();
+        await socket.Connect();
+
+        stubs.Dispose();
+
+        Assert.True(dropped.Wait(30000));
+        socket.Dispose();
     }
 
     public void Dispose()

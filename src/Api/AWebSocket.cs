@@ -51,6 +51,12 @@ namespace PluralRichPresence.Api
                 {
                     var result = await wss.ReceiveAsync(buffer, CancellationToken.None);
 
+                    // A close frame holds no message, so it ends the loop instead of being delivered.
+                    if (result.MessageType == WebSocketMessageType.Close)
+                    {
+                        break;
+                    }
+
                     for (int i = 0; i < result.Count; i++)
                     {
                         totalPayload.Add(buffer[i]);
@@ -63,14 +69,14 @@ namespace PluralRichPresence.Api
                 }
                 catch (Exception e)
                 {
-                    // A failed receive reports a disconnect and returns whatever partial payload
-                    // has been gathered.
+                    // A failed receive reports a disconnect and passes the error on, so no partial
+                    // payload is delivered.
                     onDisconnect();
-                    break;
+                    throw;
                 }
             }
 
-            return totalPayload.ToArray();
+            throw new WebSocketException("The socket closed before a whole message arrived.");
         }
 
         private async Task receiveTask()
@@ -99,6 +105,7 @@ namespace PluralRichPresence.Api
 
         public async Task Connect()
         {
+            wss?.Dispose();
             wss = new ClientWebSocket();
 
             await wss.ConnectAsync(new Uri(this.websocketServerUri), CancellationToken.None);
@@ -181,8 +188,16 @@ namespace PluralRichPresence.Api
         {
             if (wss != null)
             {
-                // Blocks until the close handshake finishes before the socket is released.
-                Close().Wait();
+                // Blocks until the close handshake finishes before the socket is released; a socket
+                // that was already aborted cannot close, so that error is ignored.
+                try
+                {
+                    Close().Wait();
+                }
+                catch (Exception)
+                {
+
+                }
                 wss.Dispose();
                 wss = null;
             }

@@ -40,7 +40,7 @@ public class ImageSplitter
 
             foreach (var image in images)
             {
-                var rounded = new global::System.Drawing.Drawing2D.GraphicsPath();
+                using var rounded = new global::System.Drawing.Drawing2D.GraphicsPath();
 
                 // The ellipse is twice the bitmap size and centred on it, so every slice reaches
                 // the corners instead of leaving them black.

@@ -15,9 +15,14 @@ public class Rest : ApiType {
 
     /// <summary>
     /// One client is shared by all instances, so headers added in the constructor apply to every
-    /// request from this class, including Download and UploadImage.
+    /// API request from this class.
     /// </summary>
     private static HttpClient client = new HttpClient();
+
+    /// <summary>
+    /// Download and UploadImage reach hosts other than the API, so they use a client without the token.
+    /// </summary>
+    private static HttpClient plainClient = new HttpClient();
 
     public Rest(string token) : base(token) {
         // TryAddWithoutValidation skips header format checks, so the raw token is sent unchanged
@@ -45,8 +50,9 @@ public class Rest : ApiType {
     }
 
     public static async Task<byte[]> Download(string url){
-        HttpResponseMessage response = await client.GetAsync(url);
+        HttpResponseMessage response = await plainClient.GetAsync(url);
 
+        response.EnsureSuccessStatusCode();
         return await response.Content.ReadAsByteArrayAsync();
     }
 
@@ -56,7 +62,8 @@ public class Rest : ApiType {
         imageContent.Headers.ContentType = MediaTypeHeaderValue.Parse("image/png");
         content.Add(imageContent, "image", "image.png");
 
-        HttpResponseMessage response = await client.PostAsync(url, content);
+        HttpResponseMessage response = await plainClient.PostAsync(url, content);
+        response.EnsureSuccessStatusCode();
         return await response.Content.ReadAsStringAsync();
     }
 
