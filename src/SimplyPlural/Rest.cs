@@ -20,7 +20,8 @@ public class Rest : ApiType {
     private static HttpClient client = new HttpClient();
 
     /// <summary>
-    /// Download and UploadImage reach hosts other than the API, so they use a client without the token.
+    /// Download and UploadImage reach hosts other than the API, so they use a client that gets the
+    /// same User-Agent but not the token.
     /// </summary>
     private static HttpClient plainClient = new HttpClient();
 
@@ -28,6 +29,7 @@ public class Rest : ApiType {
         // TryAddWithoutValidation skips header format checks, so the raw token is sent unchanged
         // as the Authorization value.
         client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "Plural Rich Presence/1.0;");
+        plainClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "Plural Rich Presence/1.0;");
         client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", token);
     }
 
