@@ -46,7 +46,7 @@ namespace PluralRichPresence
 
         public async Task<Member[]> GetCurrentFronterInfo()
         {
-            Fronter[] currentFronters = (await rest.GetCurrentFronters());
+            Fronter[] currentFronters = await rest.GetCurrentFronters();
             List<Member> currentMembers = new List<Member>();
 
             // Fronters whose id does not match a loaded member are skipped; members added after
@@ -59,7 +59,7 @@ namespace PluralRichPresence
                 {
                     // This writes the time onto the shared member object, so it stays set after
                     // that member stops fronting.
-                    member.FrontStartTime = (ulong)fronter.Timestamp;
+                    member.FrontStartTime = fronter.Timestamp;
                     currentMembers.Add(member);
                 }
             }
