@@ -45,7 +45,7 @@ namespace PluralRichPresence.SimplyPlural{
                     await sendLogin();
                     // Due time 10000 ms with period 0 makes a one-shot timer. sendKeepAlive
                     // re-arms it after each ping, so pings keep running every ten seconds.
-                    keepAliveTimer = new Timer((TimerCallback) => {
+                    keepAliveTimer = new Timer((state) => {
                         sendKeepAlive();
                     }, null, KEEPALIVE_INTERVAL, 0);
                     break;
