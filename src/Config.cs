@@ -37,10 +37,10 @@ namespace PluralRichPresence
                 {
                     // Only the first colon splits key from value; the rest are joined back, so a
                     // value such as "a:b:c" under key "k" survives as "a:b:c".
-                    string[] entryContents = nextLine.Split(":");
+                    string[] entryContents = nextLine.Split(SEPERATOR);
                     // Add throws on a duplicate key, so a file holding the same key twice fails to
                     // load.
-                    cfgEntries.Add(entryContents.First().Trim(), String.Join(":", entryContents.Skip(1)).Trim());
+                    cfgEntries.Add(entryContents.First().Trim(), String.Join(SEPERATOR, entryContents.Skip(1)).Trim());
 
                     nextLine = reader.ReadLine();
                 }
@@ -53,7 +53,7 @@ namespace PluralRichPresence
             {
                 foreach(var entry in cfgEntries)
                 {
-                    writer.WriteLine(string.Join(":", new string[] { entry.Key.Trim(), entry.Value.Trim() }));
+                    writer.WriteLine(string.Join(SEPERATOR, new string[] { entry.Key.Trim(), entry.Value.Trim() }));
                 }
             }
         }
