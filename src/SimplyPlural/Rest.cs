@@ -12,6 +12,7 @@ namespace PluralRichPresence.SimplyPlural;
 
 public class Rest : ApiType {
     private const string DEFAULT_HOST = "https://api.apparyllis.com";
+    private const string USER_AGENT = "Plural Rich Presence/1.0;";
 
     /// <summary>
     /// One client is shared by all instances, so headers added in the constructor apply to every
@@ -28,8 +29,8 @@ public class Rest : ApiType {
     public Rest(string token) : base(token) {
         // TryAddWithoutValidation skips header format checks, so the raw token is sent unchanged
         // as the Authorization value.
-        client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "Plural Rich Presence/1.0;");
-        plainClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "Plural Rich Presence/1.0;");
+        client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", USER_AGENT);
+        plainClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", USER_AGENT);
         client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", token);
     }
 
